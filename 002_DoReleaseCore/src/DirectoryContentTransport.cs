@@ -26,7 +26,7 @@ public sealed class DirectoryContentTransport : IContentTransport, IDisposable
         {
             // A file whose length differs from the expected archive is reported Inconsistent
             // rather than read.
-            if (stream.Length != totalLength) throw new ContentTransferException(TransferFailure.Inconsistent, "Archive length differs on this source.", null, ResponseDiagnostics.Local);
+            if (stream.Length != totalLength) throw new ContentTransferException(TransferFailure.Protocol, "Archive length differs on this source.", null, ResponseDiagnostics.Local);
             stream.Position = offset;
             return Task.FromResult<ContentResponse>(new FileRangeResponse(stream, length, cancellationToken));
         }
@@ -40,7 +40,7 @@ public sealed class DirectoryContentTransport : IContentTransport, IDisposable
         cancellationToken.ThrowIfCancellationRequested();
         using (var stream = Open(file))
         {
-            if (stream.Length > maxBytes) throw new ContentTransferException(TransferFailure.Inconsistent, "Document exceeds its size budget.", null, ResponseDiagnostics.Local);
+            if (stream.Length > maxBytes) throw new ContentTransferException(TransferFailure.Protocol, "Document exceeds its size budget.", null, ResponseDiagnostics.Local);
             // The cast is in range because the length is at most maxBytes, an int.
             var bytes = new byte[(int)stream.Length]; // bounded above by maxBytes by the check above.
             int filled = 0;
@@ -49,9 +49,9 @@ public sealed class DirectoryContentTransport : IContentTransport, IDisposable
             {
                 int read;
                 try { read = await stream.ReadAsync(bytes.AsMemory(filled), cancellationToken).ConfigureAwait(false); }
-                catch (IOException e) { throw new ContentTransferException(TransferFailure.Retryable, "Local document read failed.", e, ResponseDiagnostics.Local); }
+                catch (IOException e) { throw new ContentTransferException(TransferFailure.Io, "Local document read failed.", e, ResponseDiagnostics.Local); }
                 // A zero read before the known length means the file shrank during the read.
-                if (read <= 0) throw new ContentTransferException(TransferFailure.Retryable, "Local document truncated.", null, ResponseDiagnostics.Local);
+                if (read <= 0) throw new ContentTransferException(TransferFailure.Io, "Local document truncated.", null, ResponseDiagnostics.Local);
                 filled += read;
                 progress?.Report(new MetadataProgress(filled, bytes.Length));
             }
@@ -72,8 +72,8 @@ public sealed class DirectoryContentTransport : IContentTransport, IDisposable
         try { return new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan | FileOptions.Asynchronous); }
         catch (FileNotFoundException e) { throw new ContentTransferException(TransferFailure.NotFound, "Content not found on this source.", e, ResponseDiagnostics.Local); }
         catch (DirectoryNotFoundException e) { throw new ContentTransferException(TransferFailure.NotFound, "Content not found on this source.", e, ResponseDiagnostics.Local); }
-        catch (IOException e) { throw new ContentTransferException(TransferFailure.Retryable, "Local content could not be opened.", e, ResponseDiagnostics.Local); }
-        catch (UnauthorizedAccessException e) { throw new ContentTransferException(TransferFailure.Retryable, "Local content could not be opened.", e, ResponseDiagnostics.Local); }
+        catch (IOException e) { throw new ContentTransferException(TransferFailure.Io, "Local content could not be opened.", e, ResponseDiagnostics.Local); }
+        catch (UnauthorizedAccessException e) { throw new ContentTransferException(TransferFailure.Io, "Local content could not be opened.", e, ResponseDiagnostics.Local); }
     }
 
     public void Dispose() { }
@@ -117,14 +117,14 @@ public sealed class DirectoryContentTransport : IContentTransport, IDisposable
         private int Advance(int read)
         {
             // End of file inside the range is a retryable failure, never a short successful read.
-            if (read <= 0) throw new ContentTransferException(TransferFailure.Retryable, "Local archive ended before the requested range.", null, Diagnostics);
+            if (read <= 0) throw new ContentTransferException(TransferFailure.Io, "Local archive ended before the requested range.", null, Diagnostics);
             _remaining -= read;
             return read;
         }
 
         private ContentTransferException ReadFailed(IOException e)
         {
-            return new ContentTransferException(TransferFailure.Retryable, "Local archive read failed.", e, Diagnostics);
+            return new ContentTransferException(TransferFailure.Io, "Local archive read failed.", e, Diagnostics);
         }
 
         public override void Dispose() { _stream.Dispose(); }
