@@ -21,7 +21,7 @@ public readonly struct ContentHash : IEquatable<ContentHash>
         return hash._hex != null;
     }
 
-    internal static ContentHash Of(ReadOnlySpan<byte> bytes) => new(Convert.ToHexStringLower(SHA256.HashData(bytes)));
+    internal static ContentHash FromDigest(byte[] digest) => new(Convert.ToHexStringLower(digest));
 
     public bool Equals(ContentHash other) => string.Equals(_hex, other._hex, StringComparison.Ordinal);
     public override bool Equals(object? obj) => obj is ContentHash other && Equals(other);
@@ -47,7 +47,7 @@ internal sealed class ContentHashJsonConverter : JsonConverter<ContentHash>
 /// <summary>Shared rules of the release formats.</summary>
 public static partial class ReleaseFormat
 {
-    public static ContentHash Hash(ReadOnlySpan<byte> bytes) => ContentHash.Of(bytes);
+    public static ContentHash Hash(ReadOnlySpan<byte> bytes) => ContentHash.FromDigest(SHA256.HashData(bytes));
 
     public static bool IsHash(string? text) => text != null && HashText().IsMatch(text);
 

@@ -35,5 +35,18 @@ internal static class Releases
         SslOptions = { RemoteCertificateValidationCallback = (_, cert, _, _) => cert != null && cert.GetCertHashString() == host.Certificate!.GetCertHashString() },
     };
 
-    public static string Text(int length, char seed) => string.Concat(Enumerable.Range(0, length).Select(i => (char)('a' + (seed + i * 7) % 26)));
+    /// <summary>Text that no other call repeats, so its blocks are unique.</summary>
+    public static string Unique(int length) => string.Concat(Enumerable.Range(0, length / 32 + 1).Select(_ => Guid.NewGuid().ToString("N")))[..length];
+
+    /// <summary>The published manifest, decoded as the store takes it.</summary>
+    public static VerifiedRelease Load(TempDir dir, string manifestPath) =>
+        new(File.ReadAllBytes(dir.Full("site/" + manifestPath)), File.ReadAllBytes(dir.Full("site/" + manifestPath[..^4] + "sig")));
+
+    public static ContentSourcePool Pool(params string[] roots) => new([.. roots.Select(r => (IContentTransport)new DirectoryContentTransport(r))]);
+}
+
+/// <summary>Reports on the caller's thread, so a test sees each report before the install goes on.</summary>
+internal sealed class Sync<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
 }
