@@ -292,10 +292,8 @@ internal static class PackInstaller
             }
         }
         string generation = journal.Generation;
-        ActiveStore? previous = null;
         if (prepared.Scope == InstallScope.Game)
         {
-            previous = Try(() => PackStore.ReadActive(root));
             var resources = manifest.Resources.SelectMany(r => r.Blocks).Select(b => manifest.Blocks[b].Hash).Distinct();
             PackStore.WriteIndex(root, generation, resources.Select(h => new KeyValuePair<ContentHash, BlockLocation>(h, stored[h])));
             SafePaths.AtomicWrite(SafePaths.Under(root, StorePaths.Manifest(generation)), prepared.Release.ManifestBytes);

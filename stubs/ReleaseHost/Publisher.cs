@@ -7,7 +7,7 @@ using DoRelease.Core;
 
 namespace ReleaseHost;
 
-/// <summary>What one publish puts on a site.</summary>
+/// <summary>What one publish puts on a site; <see cref="ContentRoot"/> may list several roots, separated by commas.</summary>
 public sealed record PublishRequest(string Site, string PrivateKeyPem, string Channel, string Platform, long Version, string ContentRoot)
 {
     public bool Launcher { get; init; }
@@ -98,7 +98,7 @@ public static class Publisher
             ["platform"] = request.Platform,
             ["version"] = request.Version,
             ["manifestHash"] = manifestHash.ToString(),
-            ["contentUris"] = new JsonArray(request.ContentRoot),
+            ["contentUris"] = new JsonArray(request.ContentRoot.Split(',').Select(r => JsonValue.Create(r)).ToArray()),
         });
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(catalog, Json);
         Write(request.Site, "catalog/" + request.Channel + ".json", bytes);
