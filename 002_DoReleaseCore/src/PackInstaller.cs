@@ -40,6 +40,10 @@ public sealed class InstallResult
 {
     /// <summary>The version now installed.</summary>
     public long Version { get; init; }
+
+    /// <summary>A new launcher was installed into <see cref="Launcher"/>: start it from there.</summary>
+    public bool RestartRequired { get; init; }
+    public LauncherLocation? Launcher { get; init; }
 }
 
 /// <summary>A file to assemble from manifest blocks at <see cref="Target"/> (relative to the store root).</summary>
@@ -153,7 +157,7 @@ internal static class PackInstaller
             prepared.SuspectPacks = prepared.Copies.Values.Select(c => c.Pack).Distinct().Count(marks.Contains);
             long scanTotal = scanBlocks.Sum(c => (long)c.Value.Length) + scanFiles.Sum(f => f.Length), scanned = 0;
             void Report() => progress?.Report(new InstallProgress { Scope = scope, Phase = InstallPhase.Scanning, ScannedBytes = scanned, ScanTotalBytes = scanTotal });
-            if (scanTotal > 0) Report();
+            Report();
             foreach (var (hash, at) in scanBlocks)
             {
                 cancellationToken.ThrowIfCancellationRequested();
