@@ -452,8 +452,8 @@ internal sealed class LauncherController : IDisposable
         : p.Scope == InstallScope.Launcher ? StepLauncher
         : p.Phase switch
         {
-            InstallPhase.Scan => StepScan,
-            InstallPhase.Download => StepDownload,
+            InstallPhase.Scanning => StepScan,
+            InstallPhase.Downloading => StepDownload,
             _ => StepFinalize,
         };
 
@@ -567,15 +567,15 @@ internal sealed class LauncherController : IDisposable
         {
             phase = p.Phase switch
             {
-                InstallPhase.Scan => LauncherPhase.Scanning,
-                InstallPhase.Download => LauncherPhase.Downloading,
+                InstallPhase.Scanning => LauncherPhase.Scanning,
+                InstallPhase.Downloading => LauncherPhase.Downloading,
                 _ => LauncherPhase.Finalizing,
             };
             message = (selfPhase ? Texts.Get("UpdatingLauncher")
                 : p.Phase switch
                 {
-                    InstallPhase.Scan => Texts.Get("Scanning"),
-                    InstallPhase.Download => Texts.Get(_repair ? "Repairing" : "Downloading"),
+                    InstallPhase.Scanning => Texts.Get("Scanning"),
+                    InstallPhase.Downloading => Texts.Get(_repair ? "Repairing" : "Downloading"),
                     _ => Texts.Get("Finalizing"),
                 });
         }
@@ -584,7 +584,7 @@ internal sealed class LauncherController : IDisposable
         {
             // While paused or retrying during a scan, the bar keeps showing scan progress rather
             // than download progress.
-            if (phase == LauncherPhase.Scanning || (p.Phase == InstallPhase.Scan && phase is LauncherPhase.Paused or LauncherPhase.Retrying))
+            if (phase == LauncherPhase.Scanning || (p.Phase == InstallPhase.Scanning && phase is LauncherPhase.Paused or LauncherPhase.Retrying))
                 progress = p.ScanTotalBytes <= 0 ? null : 100.0 * p.ScannedBytes / p.ScanTotalBytes;
             else if (phase is LauncherPhase.Downloading or LauncherPhase.Paused or LauncherPhase.Retrying)
                 progress = p.DownloadTotalBytes <= 0

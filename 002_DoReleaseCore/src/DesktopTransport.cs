@@ -1,6 +1,4 @@
-using DoRelease.Core;
-
-namespace DoRelease.Http;
+namespace DoRelease.Core;
 
 /// <summary>The desktop's HTTP stack: connections through <see cref="DnsFallback"/>, and one replay of a request whose TLS authentication failed.</summary>
 public static class DesktopTransport

@@ -1,0 +1,81 @@
+using System.Runtime.InteropServices;
+using DoRelease.Tests.Support;
+using ReleaseHost;
+using ValtaRex;
+using Xunit;
+
+namespace DoRelease.Tests;
+
+public class LauncherTests
+{
+    [Fact]
+    public void Start_on_a_machine_that_is_not_windows_ends_unsupported_without_a_session()
+    {
+        using var controller = new LauncherController();
+
+        controller.Start();
+
+        Assert.Equal(LauncherPhase.Unsupported, controller.State.Phase);
+        Assert.Equal(Texts.Get("Unsupported"), controller.State.Message);
+        Assert.False(controller.State.CanRepair);
+        Assert.False(controller.IsBusy);
+    }
+
+    [Fact]
+    public void Settings_round_trip_clamped_and_an_oversized_file_is_ignored()
+    {
+        using var dir = new TempDir();
+        new LauncherSettings(5000, true).Save(dir.Path);
+
+        Assert.Equal(new LauncherSettings(LauncherSettings.MaxSpeedLimitMBps, true), LauncherSettings.Load(dir.Path));
+        File.AppendAllText(dir.Full("Local/Settings/launcher.json"), new string(' ', 4096));
+        Assert.Equal(LauncherSettings.Default, LauncherSettings.Load(dir.Path));
+    }
+
+    [Fact]
+    public async Task News_is_fetched_sanitised_and_an_oversized_feed_is_dropped()
+    {
+        using var dir = new TempDir();
+        dir.Write("site/launcher/news.json", """
+            {"format":1,
+             "banners":[{"kicker":"New","title":"Season","subtitle":"s","image":"img/season.png","link":"https://evil.test/x"},
+                        {"title":"Remote","image":"http://127.0.0.1/a.png"}],
+             "news":[{"category":"event","title":"Festival","date":"2026-12-01"},{"category":"bogus","title":"Other"},{"title":" "}]}
+            """);
+        await using var host = await SiteHost.StartAsync(dir.Full("site"), 0, http: true);
+
+        var news = await NewsFeed.FetchAsync(host.Root, default);
+
+        Assert.Equal(["img/season.png", ""], news!.Banners.Select(b => b.Image));
+        Assert.Equal("", news.Banners[0].Link);
+        Assert.Equal([("event", "Festival"), ("notice", "Other")], news.News.Select(n => (n.Category, n.Title)));
+        dir.Write("site/launcher/news.json", "{\"format\":1,\"news\":[],\"pad\":\"" + new string('x', 300 * 1024) + "\"}");
+        Assert.Null(await NewsFeed.FetchAsync(host.Root, default));
+    }
+
+    [Fact]
+    public void GpuPreference_merge_keeps_other_entries_and_one_high_performance_entry()
+    {
+        Assert.Equal("SwapEffectUpgradeEnable=1;GpuPreference=2;", GpuPreference.Merge("SwapEffectUpgradeEnable=1;;GpuPreference=0;gpupreference=1"));
+        Assert.Equal("GpuPreference=2;", GpuPreference.Merge(null));
+    }
+
+    [Fact]
+    public void Windows_rules_temporary_location_and_text_formats()
+    {
+        Version windows10 = new(10, 0, 19045), windows11 = new(10, 0, 22631);
+        Assert.True(WindowsCompatibility.RunsX64(Architecture.X64, windows10));
+        Assert.False(WindowsCompatibility.RunsX64(Architecture.Arm64, windows10));
+        Assert.True(WindowsCompatibility.RunsX64(Architecture.Arm64, windows11));
+        Assert.True(WindowsCompatibility.CanRunPlayer(true, true, windows10));
+        Assert.False(WindowsCompatibility.CanRunPlayer(true, true, new Version(6, 3, 9600)));
+        Assert.False(WindowsCompatibility.CanRunPlayer(false, true, windows11));
+
+        Assert.True(TemporaryLocation.IsTemporary(Path.Combine(Path.GetTempPath(), "x", "Game")));
+        Assert.False(TemporaryLocation.IsTemporary("/opt/games/x"));
+
+        Assert.Equal(["512 B", "1.5 KB", "2.0 MB", "3.3 GB"], new[] { 512L, 1536, 2L << 20, 3_500_000_000 }.Select(Texts.Bytes));
+        Assert.Equal("Not enough disk space. Free 1.0 KB and try again.", Texts.Format("ErrorDisk", Texts.Bytes(1024)));
+        Assert.Equal("1 h 2 min left", Texts.Format("EtaHours", 1, 2));
+    }
+}
