@@ -147,8 +147,11 @@ internal static class PackInstaller
             var kept = new List<FileWork>();
             foreach (var file in files)
             {
-                if (oldFiles.TryGetValue(file.Target, out var old) && old.Hash == file.Hash && FileLength(root, file.Target) == file.Length) kept.Add(file);
-                else AddFile(prepared, file);
+                bool installed = oldFiles.TryGetValue(file.Target, out var old) && old.Hash == file.Hash;
+                if (installed && FileLength(root, file.Target) == file.Length) { kept.Add(file); continue; }
+                // An installed file whose length is off is damage the scan would have found.
+                if (installed) prepared.DamagedBlocks += file.Blocks.Length;
+                AddFile(prepared, file);
             }
 
             // Repair hashes all it keeps; a damage mark makes the blocks of that pack suspect.

@@ -91,24 +91,27 @@ public class StoreTests
         AssertWhole(dir, release, Files);
     }
 
+    /// <summary>Version 1 installed in <c>store</c>, with the path of its pack.</summary>
+    private static async Task<(string Store, VerifiedRelease Release, string Pack)> Installed(TempDir dir)
+    {
+        var release = Releases.Load(dir, Releases.Publish(dir, 1, Files, Resources));
+        await Install(dir.Full("store"), release, Releases.Pool(dir.Full("site")));
+        return (dir.Full("store"), release, Directory.GetFiles(dir.Full("store/Data/Packs"))[0]);
+    }
+
     [Fact]
     public async Task Repair_finds_a_flipped_pack_byte_and_a_truncated_file_and_restores_them()
     {
         using var dir = new TempDir();
-        string store = dir.Full("store");
-        var release = Releases.Load(dir, Releases.Publish(dir, 1, Files, Resources));
-        await Install(store, release, Releases.Pool(dir.Full("site")));
-        string pack = Directory.GetFiles(dir.Full("store/Data/Packs"))[0];
+        var (store, release, pack) = await Installed(dir);
         byte[] bytes = File.ReadAllBytes(pack);
         bytes[5000] ^= 0xFF;
         File.WriteAllBytes(pack, bytes);
         File.WriteAllText(dir.Full("store/Game/Player.exe"), "short");
 
-        using (var check = await PackInstaller.PrepareAsync(store, release, Options(repair: true), null, default))
-            Assert.Equal(1, check.DamagedBlocks);
         var (_, last, prepared) = await Install(store, release, Releases.Pool(dir.Full("site")), Options(repair: true));
 
-        Assert.Equal(1, prepared.DamagedBlocks);
+        Assert.Equal(1 + 3, prepared.DamagedBlocks); // a pack block and the file's three
         Assert.Equal(4096 + 9000, last!.DownloadedBytes);
         AssertWhole(dir, release, Files);
     }
@@ -117,10 +120,7 @@ public class StoreTests
     public async Task A_damage_mark_makes_its_pack_examined_and_only_real_damage_makes_work()
     {
         using var dir = new TempDir();
-        string store = dir.Full("store");
-        var release = Releases.Load(dir, Releases.Publish(dir, 1, Files, Resources));
-        await Install(store, release, Releases.Pool(dir.Full("site")));
-        string pack = Directory.GetFiles(dir.Full("store/Data/Packs"))[0];
+        var (store, release, pack) = await Installed(dir);
         Assert.True(DamageMarks.TryMark(store, Path.GetFileName(pack)));
 
         using (var sound = await PackInstaller.PrepareAsync(store, release, Options(), null, default))
