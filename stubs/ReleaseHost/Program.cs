@@ -34,6 +34,9 @@ public static class Program
                     Console.WriteLine("Serving " + options["site"] + " on " + host.Root + " (Ctrl+C stops)");
                     var stop = new TaskCompletionSource();
                     Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
+                    // The web host takes SIGTERM for itself; `kill` must end the process as Ctrl+C does.
+                    using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+                        System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; stop.TrySetResult(); });
                     await stop.Task;
                 }
                 return 0;
