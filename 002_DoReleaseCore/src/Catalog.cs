@@ -34,7 +34,7 @@ internal sealed class VerifiedCatalog
     /// <summary>Hex hash of the catalog bytes.</summary>
     public string Id { get; }
     public long Version => _document.Version;
-    public string Channel => _document.Channel;
+    private string Channel => _document.Channel;
 
     /// <summary>Signature first (<see cref="CryptographicException"/>), then a strict parse and the floor and expiry (<see cref="InvalidDataException"/>).</summary>
     public static VerifiedCatalog Verify(byte[] json, byte[] signature, RSA key, string channel, long minimumVersion, DateTimeOffset now)

@@ -169,7 +169,10 @@ public sealed class ContentSourcePool
     public TransferClock Clock { get; }
 
     /// <summary>Synchronous placement ([2:25], [2:30]). See <see cref="SourcePick"/>.</summary>
-    public SourcePick TryAcquire(string archivePath, ContentSource avoid = null)
+    public SourcePick TryAcquire(string archivePath, ContentSource avoid = null) => TryAcquire(archivePath, avoid, null);
+
+    /// <summary>As above, also passing over each source in <paramref name="passOver"/> while another is usable.</summary>
+    internal SourcePick TryAcquire(string archivePath, ContentSource avoid, IReadOnlySet<ContentSource> passOver)
     {
         if (archivePath == null) throw new ArgumentNullException("archivePath");
         lock (Gate)
@@ -232,7 +235,7 @@ public sealed class ContentSourcePool
                 }
                 // A second best that skips the avoided source, so a retry moves to another host
                 // whenever one exists.
-                if (!ReferenceEquals(s, avoid) &&
+                if (!ReferenceEquals(s, avoid) && passOver?.Contains(s) != true &&
                     (measuredScore > bestAvoidMeasured || (measuredScore == bestAvoidMeasured && capacity > bestAvoidCapacity)))
                 {
                     bestAvoid = s;
@@ -266,12 +269,15 @@ public sealed class ContentSourcePool
     }
 
     /// <summary>Blocking placement until a source is usable or every source is exhausted.</summary>
-    public async Task<SourcePick> AcquireAsync(string archivePath, ContentSource avoid, CancellationToken cancellationToken)
+    public Task<SourcePick> AcquireAsync(string archivePath, ContentSource avoid, CancellationToken cancellationToken) =>
+        AcquireAsync(archivePath, avoid, null, cancellationToken);
+
+    internal async Task<SourcePick> AcquireAsync(string archivePath, ContentSource avoid, IReadOnlySet<ContentSource> passOver, CancellationToken cancellationToken)
     {
         while (true)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var pick = TryAcquire(archivePath, avoid);
+            var pick = TryAcquire(archivePath, avoid, passOver);
             if (pick.Source != null || pick.Exhausted) return pick;
             // A zero RetryIn cannot occur here because only a positive remaining hard cooldown
             // yields a waiting pick.

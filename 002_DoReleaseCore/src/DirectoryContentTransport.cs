@@ -24,7 +24,7 @@ public sealed class DirectoryContentTransport : IContentTransport, IDisposable
         var stream = Open(file);
         try
         {
-            // A file whose length differs from the expected archive is reported Inconsistent
+            // A file whose length differs from the expected archive is a Protocol failure
             // rather than read.
             if (stream.Length != totalLength) throw new ContentTransferException(TransferFailure.Protocol, "Archive length differs on this source.", null, ResponseDiagnostics.Local);
             stream.Position = offset;

@@ -33,16 +33,11 @@ internal sealed class Http1Head
 /// <summary>One HTTP/1.1 exchange over TLS on a socket of its own (Connection: close).</summary>
 internal sealed class Http1Connection : IDisposable
 {
-    private readonly Socket _socket;
     private readonly SslStream _ssl;
     private readonly byte[] _buffer = new byte[16 * 1024];
     private int _start, _end;
 
-    private Http1Connection(Socket socket, SslStream ssl)
-    {
-        _socket = socket;
-        _ssl = ssl;
-    }
+    private Http1Connection(SslStream ssl) => _ssl = ssl;
 
     /// <summary>Dials the first address that accepts, then authenticates the server as <paramref name="host"/>.</summary>
     public static async Task<Http1Connection> ConnectAsync(IEnumerable<IPAddress> addresses, int port, string host,
@@ -54,7 +49,7 @@ internal sealed class Http1Connection : IDisposable
         {
             var options = new SslClientAuthenticationOptions { TargetHost = host, RemoteCertificateValidationCallback = validation };
             await ssl.AuthenticateAsClientAsync(options, cancellationToken).ConfigureAwait(false);
-            return new Http1Connection(socket, ssl);
+            return new Http1Connection(ssl);
         }
         catch
         {

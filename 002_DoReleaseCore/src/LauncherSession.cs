@@ -18,9 +18,16 @@ public sealed class BootstrapConfig
         Player = player;
     }
 
+    /// <summary>The release platform (<see cref="ReleasePlatform"/>).</summary>
     public string Platform { get; }
+
+    /// <summary>The catalog channel.</summary>
     public string Channel { get; }
+
+    /// <summary>The https roots that serve the catalog.</summary>
     public IReadOnlyList<Uri> CatalogRoots { get; }
+
+    /// <summary>The launcher release version this build was published as.</summary>
     public long LauncherVersion { get; }
 
     /// <summary>The player's program file, relative to the store root.</summary>
@@ -47,6 +54,7 @@ public sealed class BootstrapConfig
 /// <summary>Where a launcher runs: the store root and its slot (<c>&lt;Root&gt;/Launcher/a</c> or <c>b</c>).</summary>
 public sealed record LauncherLocation(string Root, string Slot);
 
+/// <summary>The folders of an installation.</summary>
 public static class InstallationLayout
 {
     /// <summary>The location of a launcher in <paramref name="directory"/>; <see cref="InvalidDataException"/> outside <c>Launcher/a|b</c>.</summary>
@@ -72,6 +80,7 @@ public sealed class LauncherSession : IDisposable
     private readonly GameUpdater _updater;
     private long _target;
 
+    /// <summary>A session on the store at <paramref name="root"/> for the launcher running from <paramref name="slot"/> (a or b).</summary>
     public LauncherSession(string root, string publisherPem, BootstrapConfig bootstrap, string slot)
         : this(root, publisherPem, bootstrap, slot, uri => new HttpContentTransport(uri, DesktopTransport.WithDnsFallback(
             new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })))
@@ -92,13 +101,16 @@ public sealed class LauncherSession : IDisposable
         });
     }
 
+    /// <summary>The installed game version; 0 when none is.</summary>
     public long InstalledVersion => _updater.InstalledVersion;
 
     /// <summary>The version the last plan aimed at; 0 before one.</summary>
     public long TargetVersion => Volatile.Read(ref _target);
 
+    /// <summary>Updates the launcher when the catalog has a newer one (then a restart is required), else installs or updates the game.</summary>
     public Task<InstallResult> UpdateAsync(IProgress<InstallProgress>? progress, CancellationToken ct, DownloadMeter meter) => RunAsync(false, progress, ct, meter);
 
+    /// <summary>As <see cref="UpdateAsync"/>, but the game's kept blocks and files are hashed and the damaged ones fetched again.</summary>
     public Task<InstallResult> RepairAsync(IProgress<InstallProgress>? progress, CancellationToken ct, DownloadMeter meter) => RunAsync(true, progress, ct, meter);
 
     private async Task<InstallResult> RunAsync(bool repair, IProgress<InstallProgress>? progress, CancellationToken ct, DownloadMeter meter)
@@ -229,6 +241,7 @@ public sealed class PlayerRuntime : IDisposable
         return Process.Start(info) ?? throw new IOException("The player did not start.");
     }
 
+    /// <summary>Closes the program files.</summary>
     public void Dispose()
     {
         foreach (var file in _files) file.Dispose();

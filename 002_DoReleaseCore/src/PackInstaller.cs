@@ -5,16 +5,31 @@ namespace DoRelease.Core;
 /// <summary>A progress report of an install. Each report is a new object, so readers may hold on to it.</summary>
 public sealed class InstallProgress
 {
+    /// <summary>Whether the game or the launcher is installed.</summary>
     public InstallScope Scope { get; init; }
+
+    /// <summary>The step the install is in.</summary>
     public InstallPhase Phase { get; init; }
 
     /// <summary>Blocks copied or downloaded so far, of <see cref="Total"/>.</summary>
     public int Completed { get; init; }
+
+    /// <summary>Blocks to copy or download in all.</summary>
     public int Total { get; init; }
+
+    /// <summary>Bytes downloaded so far, of <see cref="DownloadTotalBytes"/>.</summary>
     public long DownloadedBytes { get; init; }
+
+    /// <summary>Bytes to download in all.</summary>
     public long DownloadTotalBytes { get; init; }
+
+    /// <summary>Bytes copied from the installed packs.</summary>
     public long ReusedBytes { get; init; }
+
+    /// <summary>Bytes hashed so far by the scan, of <see cref="ScanTotalBytes"/>.</summary>
     public long ScannedBytes { get; init; }
+
+    /// <summary>Bytes the scan hashes in all.</summary>
     public long ScanTotalBytes { get; init; }
 }
 
@@ -23,9 +38,9 @@ internal sealed class InstallOptions
 {
     /// <summary>Hash every block and file that is kept (repair).</summary>
     public bool VerifyExisting { get; init; }
-    public RangeDownloaderOptions Download { get; init; } = RangeDownloaderOptions.Desktop();
+    public required RangeDownloaderOptions Download { get; init; }
     public RangePlannerOptions? Ranges { get; init; }
-    public DownloadMeter Meter { get; init; } = new();
+    public required DownloadMeter Meter { get; init; }
     public DownloadTelemetry? Telemetry { get; init; }
 
     /// <summary>Free space that must remain after the install.</summary>
@@ -43,6 +58,8 @@ public sealed class InstallResult
 
     /// <summary>A new launcher was installed into <see cref="Launcher"/>: start it from there.</summary>
     public bool RestartRequired { get; init; }
+
+    /// <summary>Where the new launcher is; null when none was installed.</summary>
     public LauncherLocation? Launcher { get; init; }
 }
 
@@ -147,7 +164,9 @@ internal static class PackInstaller
             var kept = new List<FileWork>();
             foreach (var file in files)
             {
-                bool installed = oldFiles.TryGetValue(file.Target, out var old) && old.Hash == file.Hash;
+                // A launcher slot has no stored manifest: a file there is kept when its bytes are the release's.
+                bool installed = game ? oldFiles.TryGetValue(file.Target, out var old) && old.Hash == file.Hash
+                    : FileLength(root, file.Target) == file.Length && Try(() => HashFile(SafePaths.Under(root, file.Target))) == file.Hash;
                 if (installed && FileLength(root, file.Target) == file.Length) { kept.Add(file); continue; }
                 // An installed file whose length is off is damage the scan would have found.
                 if (installed) prepared.DamagedBlocks += file.Blocks.Length;
@@ -247,6 +266,7 @@ internal static class PackInstaller
                         continue;
                     }
                     stored[hash] = packs.Append(bytes);
+                    packs.Flush();
                     journal.Append([JournalEntry.ForPack(hash, stored[hash])]);
                     reused += bytes.Length;
                     completed++;

@@ -5,10 +5,16 @@ namespace DoRelease.Core;
 /// <summary>How ranges are downloaded: parallel requests, and attempts per range before giving up.</summary>
 public sealed class RangeDownloaderOptions
 {
+    /// <summary>Ranges downloaded at once.</summary>
     public int Parallel { get; set; } = 4;
+
+    /// <summary>Failed attempts of one range or document before the download fails.</summary>
     public int Attempts { get; set; } = 8;
 
+    /// <summary>The desktop's settings: four ranges at once.</summary>
     public static RangeDownloaderOptions Desktop() => new() { Parallel = 4, Attempts = 8 };
+
+    /// <summary>A phone's settings: two ranges at once.</summary>
     public static RangeDownloaderOptions Mobile() => new() { Parallel = 2, Attempts = 8 };
 }
 
@@ -172,10 +178,11 @@ internal static class PoolMetadata
     {
         ContentSource? avoid = null;
         Exception? refused = null;
-        int attempts = 0, refusals = 0;
+        var refusedBy = new HashSet<ContentSource>();
+        int attempts = 0;
         while (true)
         {
-            var pick = await pool.AcquireAsync(path, avoid, cancellationToken).ConfigureAwait(false);
+            var pick = await pool.AcquireAsync(path, avoid, refusedBy, cancellationToken).ConfigureAwait(false);
             if (pick.Exhausted)
             {
                 if (refused != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(refused);
@@ -206,15 +213,15 @@ internal static class PoolMetadata
             catch (Exception e) when (failure == TransferFailure.Corrupt && e is not OperationCanceledException)
             {
                 refused = error = e;
-                refusals++;
+                refusedBy.Add(source);
             }
             finally
             {
                 pool.Release(source, path, bytes, Stopwatch.GetElapsedTime(started), failure, retryAfter);
             }
             avoid = source;
-            // Refused bytes are the same on every try of a source: each source gets one.
-            if (refusals >= pool.Sources.Count) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(refused!);
+            // Refused bytes are the same on every try of a source: each source gets one, and those that have not refused go first.
+            if (refusedBy.Count >= pool.Sources.Count) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(refused!);
             if (failure != TransferFailure.NotFound && ++attempts >= options.Attempts)
                 throw new DownloadFailedException(path + " failed " + attempts + " times.", error);
         }

@@ -47,7 +47,7 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task A_newer_launcher_goes_into_the_other_slot_before_the_game()
+    public async Task A_newer_launcher_goes_into_the_other_slot_before_the_game_and_is_kept_there()
     {
         using var dir = new TempDir();
         Releases.Publish(dir, 1, Files, Resources);
@@ -63,6 +63,11 @@ public class SessionTests
         }
         Assert.Equal("launcher 4", File.ReadAllText(dir.Full("store/Launcher/b/ValtaRex.exe")));
         Assert.Equal("launcher 3", File.ReadAllText(dir.Full("store/Launcher/a/ValtaRex.exe")));
+
+        // Started from slot a again, the launcher already in b is kept, not fetched anew.
+        using (var again = Session(dir))
+            Assert.Equal("b", (await again.UpdateAsync(null, default, new DownloadMeter())).Launcher!.Slot);
+        Assert.Single(File.ReadLines(dir.Full("store/" + GameUpdater.LogPath)), l => l.Contains("\"scope\":\"launcher\""));
 
         using var updated = Session(dir, launcherVersion: 4);
         var game = await updated.UpdateAsync(null, default, new DownloadMeter());

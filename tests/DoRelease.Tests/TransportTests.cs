@@ -60,6 +60,22 @@ public class TransportTests
     }
 
     [Fact]
+    public async Task Metadata_refused_by_the_fast_sources_is_still_asked_of_the_slow_one_that_has_a_good_copy()
+    {
+        using var dir = new TempDir();
+        foreach (var (name, copy) in new[] { ("a", "bad"), ("b", "bad"), ("c", "good") }) dir.Write(name + "/m", copy);
+        var pool = Releases.Pool(dir.Full("a"), dir.Full("b"), dir.Full("c"));
+        // Earlier downloads measured a as the fastest and c as the slowest.
+        foreach (var speed in new[] { 3000, 2000, 1000 })
+            pool.Release(pool.TryAcquire("x").Source, "x", speed, TimeSpan.FromSeconds(1), TransferFailure.None);
+
+        string text = await PoolMetadata.FetchAsync(pool, "m", b => Encoding.ASCII.GetString(b) is "good" and var t ? t : throw new InvalidDataException("refused"),
+            new RangeDownloaderOptions { Attempts = 3 }, default, null);
+
+        Assert.Equal("good", text);
+    }
+
+    [Fact]
     public void TransportKeys_stage_the_canonical_key_and_validate_refuses_other_forms()
     {
         using var dir = new TempDir();

@@ -138,6 +138,29 @@ public class UpdaterTests
     }
 
     [Fact]
+    public async Task A_host_that_goes_silent_mid_body_gives_way_to_another_for_catalog_and_content()
+    {
+        using var dir = new TempDir();
+        Releases.Publish(dir, 1, Files, Resources, contentRoot: "https://127.0.0.1:1/,https://127.0.0.1:2/");
+        // Answers every request with the real file's head, then sends four bytes and stays silent.
+        using var silent = new TlsServer(head =>
+        {
+            byte[] file = File.ReadAllBytes(dir.Full("site" + head.Split(' ')[1]));
+            var range = System.Text.RegularExpressions.Regex.Match(head, @"bytes=(\d+)-(\d+)");
+            int from = range.Success ? int.Parse(range.Groups[1].Value) : 0, to = range.Success ? int.Parse(range.Groups[2].Value) : file.Length - 1;
+            string status = range.Success ? $"206 Partial Content\r\nContent-Range: bytes {from}-{to}/{file.Length}" : "200 OK";
+            return TlsServer.Response($"HTTP/1.1 {status}\r\nContent-Length: {to - from + 1}", file[from..(from + 4)]);
+        }, hold: true);
+        using var updater = Updater(dir, uri => uri.Port is 1 or 4
+            ? new HttpContentTransport(new Uri($"https://127.0.0.1:{silent.Port}/"),
+                new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = TlsServer.TrustAll } }, TimeSpan.FromMilliseconds(300))
+            : new DirectoryContentTransport(dir.Full("site")),
+            o => o.CatalogRoots = [new Uri("https://127.0.0.1:4/"), new Uri("https://127.0.0.1:3/")]);
+
+        Assert.Equal(1, (await Run(updater).WaitAsync(TimeSpan.FromSeconds(30)))!.Version);
+    }
+
+    [Fact]
     public async Task Android_app_packages_are_planned_staged_and_checked_for_their_id()
     {
         using var dir = new TempDir();

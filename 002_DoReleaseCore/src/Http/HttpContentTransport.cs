@@ -15,10 +15,15 @@ public sealed class HttpContentTransport : IContentTransport
 {
     private readonly Uri _root;
     private readonly HttpClient _client;
+    private readonly TimeSpan _idle;
 
-    /// <summary>Serves paths under <paramref name="root"/>; the transport owns <paramref name="handler"/>.</summary>
-    public HttpContentTransport(Uri root, HttpMessageHandler handler)
+    /// <summary>
+    /// Serves paths under <paramref name="root"/>; the transport owns <paramref name="handler"/>. A body
+    /// that sends no byte for <paramref name="idleTimeout"/> (30 s by default) fails as Timeout.
+    /// </summary>
+    public HttpContentTransport(Uri root, HttpMessageHandler handler, TimeSpan? idleTimeout = null)
     {
+        _idle = idleTimeout ?? TimeSpan.FromSeconds(30);
         _root = root ?? throw new ArgumentNullException(nameof(root));
         if (handler == null) throw new ArgumentNullException(nameof(handler));
         // The timeout covers the wait for the response head; bodies are read by the caller.
@@ -41,7 +46,7 @@ public sealed class HttpContentTransport : IContentTransport
             if (range == null || range.From != offset || range.To != offset + length - 1 || range.Length != totalLength)
                 throw new ContentTransferException(TransferFailure.Protocol, "Host answered another range or archive length.", null, diagnostics);
             var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-            return new RangeResponse(response, stream, length, diagnostics, cancellationToken);
+            return new RangeResponse(response, stream, length, _idle, diagnostics, cancellationToken);
         }
         catch
         {
@@ -68,7 +73,7 @@ public sealed class HttpContentTransport : IContentTransport
             progress?.Report(new MetadataProgress(0, total));
             while (true)
             {
-                int read = await ReadBody(body, chunk, diagnostics, cancellationToken).ConfigureAwait(false);
+                int read = await ReadBody(body, chunk, _idle, diagnostics, cancellationToken).ConfigureAwait(false);
                 if (read == 0) break;
                 if (buffer.Length + read > maxBytes) throw new ContentTransferException(TransferFailure.Protocol, "Document exceeds its size budget.", null, diagnostics);
                 buffer.Write(chunk, 0, read);
@@ -130,9 +135,16 @@ public sealed class HttpContentTransport : IContentTransport
     private static string? Header(HttpResponseMessage response, string name) =>
         response.Headers.TryGetValues(name, out var values) ? values.FirstOrDefault() : null;
 
-    private static async ValueTask<int> ReadBody(Stream body, Memory<byte> buffer, ResponseDiagnostics diagnostics, CancellationToken cancellationToken)
+    /// <summary>One read of a body; a host that stays silent for <paramref name="idle"/> is a Timeout, so the pool can move on.</summary>
+    private static async ValueTask<int> ReadBody(Stream body, Memory<byte> buffer, TimeSpan idle, ResponseDiagnostics diagnostics, CancellationToken cancellationToken)
     {
-        try { return await body.ReadAsync(buffer, cancellationToken).ConfigureAwait(false); }
+        using var silent = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        silent.CancelAfter(idle);
+        try { return await body.ReadAsync(buffer, silent.Token).ConfigureAwait(false); }
+        catch (Exception e) when (!cancellationToken.IsCancellationRequested && silent.IsCancellationRequested)
+        {
+            throw new ContentTransferException(TransferFailure.Timeout, "The connection went silent.", e, diagnostics);
+        }
         catch (Exception e) when (e is IOException or HttpRequestException && !cancellationToken.IsCancellationRequested)
         {
             throw new ContentTransferException(TransferFailure.Connect, "Connection lost in the body.", e, diagnostics);
@@ -146,14 +158,16 @@ public sealed class HttpContentTransport : IContentTransport
         private readonly HttpResponseMessage _response;
         private readonly Stream _body;
         private readonly CancellationToken _token;
+        private readonly TimeSpan _idle;
         private long _remaining;
 
-        public RangeResponse(HttpResponseMessage response, Stream body, long length, ResponseDiagnostics diagnostics, CancellationToken token)
+        public RangeResponse(HttpResponseMessage response, Stream body, long length, TimeSpan idle, ResponseDiagnostics diagnostics, CancellationToken token)
             : base(diagnostics)
         {
             _response = response;
             _body = body;
             _remaining = length;
+            _idle = idle;
             _token = token;
         }
 
@@ -161,7 +175,7 @@ public sealed class HttpContentTransport : IContentTransport
         {
             if (_remaining == 0 || buffer.IsEmpty) return 0;
             if (buffer.Length > _remaining) buffer = buffer.Slice(0, (int)_remaining);
-            int read = await ReadBody(_body, buffer, Diagnostics, _token).ConfigureAwait(false);
+            int read = await ReadBody(_body, buffer, _idle, Diagnostics, _token).ConfigureAwait(false);
             // A body that ends inside the range is a host that did not send what it announced.
             if (read == 0) throw new ContentTransferException(TransferFailure.Protocol, "Range body ended early.", null, Diagnostics);
             _remaining -= read;

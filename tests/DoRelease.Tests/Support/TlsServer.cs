@@ -13,10 +13,13 @@ internal sealed class TlsServer : IDisposable
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly X509Certificate2 _certificate = SelfSigned();
     private readonly Func<string, byte[]> _handler;
+    private readonly bool _hold;
 
-    public TlsServer(Func<string, byte[]> handler)
+    /// <summary>With <paramref name="hold"/>, each connection stays open after the answer until the client closes it.</summary>
+    public TlsServer(Func<string, byte[]> handler, bool hold = false)
     {
         _handler = handler;
+        _hold = hold;
         _listener.Start();
         _ = AcceptAsync();
     }
@@ -56,6 +59,7 @@ internal sealed class TlsServer : IDisposable
             var one = new byte[1];
             while (!head.ToString().EndsWith("\r\n\r\n") && await ssl.ReadAsync(one) == 1) head.Append((char)one[0]);
             await ssl.WriteAsync(_handler(head.ToString()));
+            if (_hold) await ssl.ReadAsync(one);
         }
         catch (Exception) { }
     }
