@@ -10,7 +10,7 @@ namespace DoRelease.Tests;
 public class HttpTests
 {
     [Fact]
-    public async Task HttpTransport_reads_exact_ranges_and_maps_missing_and_oversized_content()
+    public async Task HttpTransport_reads_exact_ranges_and_maps_missing_oversized_and_shifted_content()
     {
         using var dir = new TempDir();
         dir.Write("site/content/a.bin", "0123456789");
@@ -24,6 +24,13 @@ public class HttpTests
         var oversized = await Assert.ThrowsAsync<ContentTransferException>(() => transport.GetMetadataAsync("content/a.bin", 9, true, default));
         Assert.Equal(TransferFailure.Protocol, oversized.Kind);
         Assert.Equal(10, (await transport.GetMetadataAsync("content/a.bin", 10, true, default)).Bytes.Length);
+
+        // A host that answers 206 for another range than the one asked.
+        using var shifting = new TlsServer(_ => TlsServer.Response("HTTP/1.1 206 Partial Content\r\nContent-Range: bytes 0-4/10\r\nContent-Length: 5", "01234"u8.ToArray()));
+        using var shifted = new HttpContentTransport(new Uri($"https://127.0.0.1:{shifting.Port}/"),
+            new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = TlsServer.TrustAll } });
+        var wrong = await Assert.ThrowsAsync<ContentTransferException>(() => shifted.GetRangeAsync("content/a.bin", 3, 5, 10, default));
+        Assert.Equal(TransferFailure.Protocol, wrong.Kind);
     }
 
     [Fact]

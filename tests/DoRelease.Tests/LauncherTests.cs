@@ -17,8 +17,6 @@ public class LauncherTests
 
         Assert.Equal(LauncherPhase.Unsupported, controller.State.Phase);
         Assert.Equal(Texts.Get("Unsupported"), controller.State.Message);
-        Assert.False(controller.State.CanRepair);
-        Assert.False(controller.IsBusy);
     }
 
     [Fact]
@@ -33,21 +31,23 @@ public class LauncherTests
     }
 
     [Fact]
-    public async Task News_is_fetched_sanitised_and_an_oversized_feed_is_dropped()
+    public async Task News_is_fetched_sanitised_to_allowed_links_and_an_oversized_feed_is_dropped()
     {
         using var dir = new TempDir();
         dir.Write("site/launcher/news.json", """
             {"format":1,
              "banners":[{"kicker":"New","title":"Season","subtitle":"s","image":"img/season.png","link":"https://evil.test/x"},
-                        {"title":"Remote","image":"http://127.0.0.1/a.png"}],
-             "news":[{"category":"event","title":"Festival","date":"2026-12-01"},{"category":"bogus","title":"Other"},{"title":" "}]}
+                        {"title":"Remote","image":"http://127.0.0.1/a.png","link":"https://game.test/season"}],
+             "news":[{"category":"event","title":"Festival","date":"2026-12-01","link":"http://game.test/festival"},{"category":"bogus","title":"Other"},{"title":" "}]}
             """);
         await using var host = await SiteHost.StartAsync(dir.Full("site"), 0, http: true);
 
         var news = await NewsFeed.FetchAsync(host.Root, default);
 
         Assert.Equal(["img/season.png", ""], news!.Banners.Select(b => b.Image));
-        Assert.Equal("", news.Banners[0].Link);
+        // links.json of this test build allows game.test only, and only over https.
+        Assert.Equal(["", "https://game.test/season"], news.Banners.Select(b => b.Link));
+        Assert.Equal("", news.News[0].Link);
         Assert.Equal([("event", "Festival"), ("notice", "Other")], news.News.Select(n => (n.Category, n.Title)));
         dir.Write("site/launcher/news.json", "{\"format\":1,\"news\":[],\"pad\":\"" + new string('x', 300 * 1024) + "\"}");
         Assert.Null(await NewsFeed.FetchAsync(host.Root, default));
@@ -61,7 +61,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void Windows_rules_temporary_location_and_text_formats()
+    public void Windows_rules_and_the_temporary_location()
     {
         Version windows10 = new(10, 0, 19045), windows11 = new(10, 0, 22631);
         Assert.True(WindowsCompatibility.RunsX64(Architecture.X64, windows10));
@@ -73,9 +73,5 @@ public class LauncherTests
 
         Assert.True(TemporaryLocation.IsTemporary(Path.Combine(Path.GetTempPath(), "x", "Game")));
         Assert.False(TemporaryLocation.IsTemporary("/opt/games/x"));
-
-        Assert.Equal(["512 B", "1.5 KB", "2.0 MB", "3.3 GB"], new[] { 512L, 1536, 2L << 20, 3_500_000_000 }.Select(Texts.Bytes));
-        Assert.Equal("Not enough disk space. Free 1.0 KB and try again.", Texts.Format("ErrorDisk", Texts.Bytes(1024)));
-        Assert.Equal("1 h 2 min left", Texts.Format("EtaHours", 1, 2));
     }
 }

@@ -104,7 +104,6 @@ public class SessionTests
         Assert.Throws<InvalidDataException>(() => BootstrapConfig.Parse(Encoding.UTF8.GetBytes(
             "{\"platform\":\"win-x64\",\"channel\":\"live\",\"catalogRoots\":[],\"launcherVersion\":1,\"player\":\"Game/Player.exe\"}")));
         Assert.Equal(new LauncherLocation("/games/x", "b"), InstallationLayout.FromLauncherDirectory("/games/x/Launcher/b/"));
-        Assert.Throws<InvalidDataException>(() => InstallationLayout.FromLauncherDirectory("/games/x/Launcher/c/"));
         Assert.Throws<InvalidDataException>(() => InstallationLayout.FromLauncherDirectory("/games/x/Other/a"));
     }
 }

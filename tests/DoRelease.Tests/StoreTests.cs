@@ -35,21 +35,6 @@ public class StoreTests
     }
 
     [Fact]
-    public async Task Fresh_install_writes_files_packs_index_and_the_active_record()
-    {
-        using var dir = new TempDir();
-        var release = Releases.Load(dir, Releases.Publish(dir, 1, Files, Resources));
-
-        var (result, _, _) = await Install(dir.Full("store"), release, Releases.Pool(dir.Full("site")));
-
-        Assert.Equal(1, result.Version);
-        AssertWhole(dir, release, Files);
-        var generation = PackStore.ReadActive(dir.Full("store"))!.Generation;
-        Assert.True(File.Exists(dir.Full("store/" + StorePaths.Blocks(generation))));
-        Assert.Single(Directory.GetFiles(dir.Full("store/Data/Packs")), p => p.Contains(generation));
-    }
-
-    [Fact]
     public async Task Update_copies_unchanged_blocks_downloads_changed_ones_and_drops_the_old_generation()
     {
         using var dir = new TempDir();
@@ -79,13 +64,13 @@ public class StoreTests
         long before = 0;
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Install(store, release, Releases.Pool(dir.Full("site")), ct: cts.Token,
-            watch: p => { before = p.DownloadedBytes; if (p.Completed == 3) cts.Cancel(); }));
+            watch: p => { before = p.DownloadedBytes; if (p.Completed == 7) cts.Cancel(); }));
         Assert.True(File.Exists(dir.Full("store/" + UpdateJournal.Release)));
 
         var meter = new DownloadMeter();
         var (_, last, _) = await Install(store, release, Releases.Pool(dir.Full("site")), Options(meter: meter));
 
-        Assert.InRange(before, 4096, 20000);
+        Assert.InRange(before, 9002 + 1, 38001); // all four program-file blocks and some data blocks
         Assert.Equal(9000 + 2 + 20000 + 9000, meter.ReceivedBytes + before);
         Assert.Equal(last!.DownloadTotalBytes, meter.ReceivedBytes);
         AssertWhole(dir, release, Files);

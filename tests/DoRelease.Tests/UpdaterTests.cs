@@ -87,22 +87,43 @@ public class UpdaterTests
         await Assert.ThrowsAsync<HostDataException>(() => updater.PrepareAsync());
         Flip("site/catalog/live.sig");
         await Run(updater);
+        var checkpoint = CatalogStore.ReadCheckpoint(dir.Full("store"));
 
         File.WriteAllBytes(dir.Full("site/catalog/live.json"), oldJson);
         File.WriteAllBytes(dir.Full("site/catalog/live.sig"), oldSig);
         await Assert.ThrowsAsync<HostDataException>(() => updater.PrepareAsync());   // older than the checkpoint
         Releases.Publish(dir, 1, Files, Resources);
         await Assert.ThrowsAsync<HostDataException>(() => updater.PrepareAsync());   // rolls back version 2
+        Assert.Equal(checkpoint, CatalogStore.ReadCheckpoint(dir.Full("store")));
         Releases.Publish(dir, 2, new() { ["Game/Player.exe"] = "other" }, Resources);
         await Assert.ThrowsAsync<HostDataException>(() => updater.PrepareAsync());   // version 2 names other content
 
-        using var strict = Updater(dir, more: o => o.MinimumCatalogVersion = 100);
-        await Assert.ThrowsAsync<HostDataException>(() => strict.PrepareAsync());
         using var other = new TempDir();
         Releases.Publish(other, 1, Files, Resources);
+        using var strict = Updater(other, more: o => o.MinimumCatalogVersion = 100);
+        await Assert.ThrowsAsync<HostDataException>(() => strict.PrepareAsync());
         using var newer = Updater(other, more: o => o.MinimumReleaseVersion = 2);
         var below = await Assert.ThrowsAsync<ReleaseBelowMinimumException>(() => newer.PrepareAsync());
         Assert.False(below.Offline);
+    }
+
+    [Fact]
+    public async Task A_damage_mark_on_an_installed_pack_refetches_its_broken_block_and_is_cleared()
+    {
+        using var dir = new TempDir();
+        Releases.Publish(dir, 1, Files, Resources);
+        using var updater = Updater(dir);
+        await Run(updater);
+        string pack = Directory.GetFiles(dir.Full("store/Data/Packs"))[0];
+        Assert.True(DamageMarks.TryMark(dir.Full("store"), Path.GetFileName(pack)));
+        using (var stream = new FileStream(pack, FileMode.Open)) { stream.Position = 10; stream.WriteByte(0); }
+
+        var plan = await updater.PrepareAsync();
+        Assert.Equal(UpdateKind.Repair, plan.Kind);
+        await updater.ExecuteAsync(plan, null);
+
+        Assert.InRange(updater.LastTelemetry!.Bytes, 1, 4096); // the one broken block
+        Assert.Empty(DamageMarks.Read(dir.Full("store"), false));
     }
 
     [Fact]
