@@ -9,10 +9,10 @@ namespace ValtaRex;
 // version details and the play / pause / repair actions.
 internal sealed class FallbackView : UserControl
 {
-    private static readonly Color Back = Color.FromArgb(14, 17, 23);
-    private static readonly Color Gold = Color.FromArgb(217, 169, 79);
-    private static readonly Color TextMain = Color.FromArgb(236, 230, 216);
-    private static readonly Color TextDim = Color.FromArgb(150, 146, 136);
+    internal static readonly Color Back = Color.FromArgb(14, 17, 23);
+    internal static readonly Color Gold = Color.FromArgb(217, 169, 79);
+    internal static readonly Color TextMain = Color.FromArgb(236, 230, 216);
+    internal static readonly Color TextDim = Color.FromArgb(150, 146, 136);
 
     private readonly LauncherController _controller;
     private readonly Label _status;
@@ -107,7 +107,7 @@ internal sealed class FallbackView : UserControl
     }
 
     // Dark-gold theme for the fallback buttons.
-    private static void Style(Button button, bool primary)
+    internal static void Style(Button button, bool primary)
     {
         button.FlatAppearance.BorderColor = Gold;
         button.FlatAppearance.BorderSize = 1;

@@ -59,6 +59,11 @@ internal static class Texts
         ["BtnPlaying"] = "Playing",
         ["BtnRestarting"] = "Restarting…",
         ["BtnUnavailable"] = "Unavailable",
+        ["News"] = "News",
+        ["Screenshots"] = "Screenshots",
+        ["Logs"] = "Logs",
+        ["SpeedLimit"] = "Download limit in MB/s (0 = no limit)",
+        ["AutoPlay"] = "Start the game when it is ready",
     };
 
     private static readonly CultureInfo Culture = CultureInfo.GetCultureInfo(Strings["Locale"]);
