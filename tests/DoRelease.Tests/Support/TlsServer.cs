@@ -59,7 +59,7 @@ internal sealed class TlsServer : IDisposable
             var one = new byte[1];
             while (!head.ToString().EndsWith("\r\n\r\n") && await ssl.ReadAsync(one) == 1) head.Append((char)one[0]);
             await ssl.WriteAsync(_handler(head.ToString()));
-            if (_hold) await ssl.ReadAsync(one);
+            if (_hold) while (await ssl.ReadAsync(one) > 0) { }
         }
         catch (Exception) { }
     }
