@@ -166,7 +166,7 @@ internal static class PackInstaller
             {
                 // A launcher slot has no stored manifest: a file there is kept when its bytes are the release's.
                 bool installed = game ? oldFiles.TryGetValue(file.Target, out var old) && old.Hash == file.Hash
-                    : FileLength(root, file.Target) == file.Length && Try(() => HashFile(SafePaths.Under(root, file.Target))) == file.Hash;
+                    : Try(() => HashFile(SafePaths.Under(root, file.Target))) == file.Hash;
                 if (installed && FileLength(root, file.Target) == file.Length) { kept.Add(file); continue; }
                 // An installed file whose length is off is damage the scan would have found.
                 if (installed) prepared.DamagedBlocks += file.Blocks.Length;

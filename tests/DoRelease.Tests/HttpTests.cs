@@ -27,8 +27,7 @@ public class HttpTests
 
         // A host that answers 206 for another range than the one asked.
         using var shifting = new TlsServer(_ => TlsServer.Response("HTTP/1.1 206 Partial Content\r\nContent-Range: bytes 0-4/10\r\nContent-Length: 5", "01234"u8.ToArray()));
-        using var shifted = new HttpContentTransport(new Uri($"https://127.0.0.1:{shifting.Port}/"),
-            new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = TlsServer.TrustAll } });
+        using var shifted = shifting.Transport();
         var wrong = await Assert.ThrowsAsync<ContentTransferException>(() => shifted.GetRangeAsync("content/a.bin", 3, 5, 10, default));
         Assert.Equal(TransferFailure.Protocol, wrong.Kind);
     }

@@ -173,8 +173,7 @@ public class UpdaterTests
             return TlsServer.Response($"HTTP/1.1 {status}\r\nContent-Length: {to - from + 1}", file[from..(from + 4)]);
         }, hold: true);
         using var updater = Updater(dir, uri => uri.Port is 1 or 4
-            ? new HttpContentTransport(new Uri($"https://127.0.0.1:{silent.Port}/"),
-                new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = TlsServer.TrustAll } }, TimeSpan.FromMilliseconds(300))
+            ? silent.Transport(TimeSpan.FromMilliseconds(300))
             : new DirectoryContentTransport(dir.Full("site")),
             o => o.CatalogRoots = [new Uri("https://127.0.0.1:4/"), new Uri("https://127.0.0.1:3/")]);
 

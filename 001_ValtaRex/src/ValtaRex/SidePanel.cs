@@ -65,10 +65,9 @@ internal sealed class SidePanel : UserControl
         // may outlive this panel.
         controller.NewsChanged += RenderNews;
         RenderNews(controller.News);
-        ShowSettings();
     }
 
-    /// <summary>Fills the settings from the controller; the form calls it again once Start has loaded them.</summary>
+    /// <summary>Fills the settings from the controller; the form calls it once Start has loaded them.</summary>
     public void ShowSettings()
     {
         _loading = true;

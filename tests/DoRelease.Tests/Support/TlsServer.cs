@@ -28,6 +28,10 @@ internal sealed class TlsServer : IDisposable
 
     public static readonly RemoteCertificateValidationCallback TrustAll = (_, _, _, _) => true;
 
+    /// <summary>An HTTP content transport rooted at this server.</summary>
+    public DoRelease.Http.HttpContentTransport Transport(TimeSpan? idle = null) => new(new Uri($"https://127.0.0.1:{Port}/"),
+        new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = TrustAll } }, idle);
+
     public static byte[] Response(string head, byte[] body) => [.. Encoding.ASCII.GetBytes(head + "\r\n\r\n"), .. body];
 
     private static X509Certificate2 SelfSigned()
