@@ -308,7 +308,7 @@ namespace DoRelease.Core
 
         private static Task<T> WithToken<T>(Task<T> task, CancellationToken token) => WaitAsync(task, token);
 
-        internal static readonly DohProvider[] DefaultProviders =
+        internal static DohProvider[] DefaultProviders => new DohProvider[]
         {
             new(IPAddress.Parse("1.1.1.1"), "cloudflare-dns.com", 443),
             new(IPAddress.Parse("8.8.8.8"), "dns.google", 443),
