@@ -119,7 +119,7 @@ public readonly struct SourcePick
 /// </summary>
 public sealed class ContentSourcePool
 {
-    /// <summary>Hard ceiling of the protocol contract ([2:32]).</summary>
+    /// <summary>Hard ceiling of the protocol contract.</summary>
     public const int MaxSources = 32;
 
     private readonly ContentSource[] _sources;
@@ -162,13 +162,13 @@ public sealed class ContentSourcePool
         Sources = Array.AsReadOnly(_sources);
     }
 
-    /// <summary>All sources in configuration order ([2:15]).</summary>
+    /// <summary>All sources in configuration order.</summary>
     public IReadOnlyList<ContentSource> Sources { get; }
 
     /// <summary>Clock of the scheduler.</summary>
     public TransferClock Clock { get; }
 
-    /// <summary>Synchronous placement ([2:25], [2:30]). See <see cref="SourcePick"/>.</summary>
+    /// <summary>Synchronous placement. See <see cref="SourcePick"/>.</summary>
     public SourcePick TryAcquire(string archivePath, ContentSource avoid = null) => TryAcquire(archivePath, avoid, null);
 
     /// <summary>As above, also passing over each source in <paramref name="passOver"/> while another is usable.</summary>
@@ -224,7 +224,7 @@ public sealed class ContentSourcePool
                 // Example: 10 MB/s with 1 transfer in flight scores 5 MB/s, the share a new
                 // request would see.
                 double capacity = s.MeasuredValue
-                    ? s.ThroughputValue / (s.InFlightValue + 1) // division ([2:30]): the share this link would still see.
+                    ? s.ThroughputValue / (s.InFlightValue + 1) // division: the share this link would still see.
                     : s.InFlightValue == 0 ? known : 0;          // never measured and idle: equal shares with the peers.
 
                 if (measuredScore > bestIdleMeasured || (measuredScore == bestIdleMeasured && capacity > bestIdleCapacity))
@@ -303,7 +303,7 @@ public sealed class ContentSourcePool
                     source.Failures = 0;
                     source.CooldownLevel = 0;
                     source.Probation = false;
-                    // A server-placed penalty holds past successes handed out while it began ([2:30]).
+                    // A server-placed penalty holds past successes handed out while it began.
                     if (source.HardCooldown && source.IsCooling(now)) break;
                     source.CooldownUntil = TimeSpan.Zero;
                     source.HardCooldown = false;
@@ -333,7 +333,7 @@ public sealed class ContentSourcePool
         }
     }
 
-    /// <summary>True when another source is usable for <paramref name="archivePath"/> — distinguishes a stall on <paramref name="exclude"/> from "content not on any source" ([2:25]).</summary>
+    /// <summary>True when another source is usable for <paramref name="archivePath"/> — distinguishes a stall on <paramref name="exclude"/> from "content not on any source".</summary>
     public bool HasAlternative(string archivePath, ContentSource exclude)
     {
         lock (Gate)
@@ -349,7 +349,7 @@ public sealed class ContentSourcePool
         }
     }
 
-    /// <summary>Removes a transport from every later placement ([2:26] abort semantics).</summary>
+    /// <summary>Removes a transport from every later placement (abort semantics).</summary>
     public void Disable(ContentSource source, TransferFailure reason)
     {
         if (source == null) throw new ArgumentNullException("source");

@@ -63,7 +63,7 @@ public sealed class ResponseDiagnostics
     public string CacheStatus { get; }
     public string Server { get; }
 
-    /// <summary>The measurement context of a response that produced none ([2:20], [2:29]).</summary>
+    /// <summary>The measurement context of a response that produced none.</summary>
     public static readonly ResponseDiagnostics Local = new ResponseDiagnostics(0, TimeSpan.Zero, null, null, null);
 
     /// <summary>Cloudflare colo of a `CF-RAY` value (suffix of its final dash segment), or null when the value has none.</summary>

@@ -31,7 +31,7 @@ public sealed class DirectTlsHandler : HttpMessageHandler
     private readonly DnsFallback _resolver;
     private readonly System.Net.Security.RemoteCertificateValidationCallback _validation;
 
-    /// <summary>Captures <paramref name="resolver"/>, which supplies the literal peer addresses ([2:19]).</summary>
+    /// <summary>Captures <paramref name="resolver"/>, which supplies the literal peer addresses.</summary>
     public DirectTlsHandler(DnsFallback resolver)
         : this(resolver, null)
     { }

@@ -1,6 +1,6 @@
 namespace DoRelease.Core;
 
-/// <summary>Reads from a verification fixture directory with the same range/metadata semantics as the wire transports ([2:20]).</summary>
+/// <summary>Reads from a verification fixture directory with the same range/metadata semantics as the wire transports.</summary>
 public sealed class DirectoryContentTransport : IContentTransport, IDisposable
 {
     private readonly string _root;
