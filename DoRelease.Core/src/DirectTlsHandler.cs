@@ -51,7 +51,7 @@ public sealed class DirectTlsHandler : HttpMessageHandler
         if (uri == null || !uri.IsAbsoluteUri || uri.Scheme != Uri.UriSchemeHttps) throw new NotSupportedException("DirectTlsHandler needs an absolute https URI.");
         cancellationToken.ThrowIfCancellationRequested();
 
-        var head = BuildRequest(request, uri);
+        var requestHead = BuildRequest(request, uri);
         var host = uri.IdnHost;
         ResolvedAddresses resolved;
         try { resolved = await _resolver.ResolveAsync(host, cancellationToken).ConfigureAwait(false); }
@@ -67,15 +67,15 @@ public sealed class DirectTlsHandler : HttpMessageHandler
         bool handedOff = false;
         try
         {
-            Http1Head head2;
+            Http1Head responseHead;
             // Registration lets cancellation tear down the connection, interrupting a blocked
             // write or read.
             using (connection.Register(cancellationToken))
             {
                 try
                 {
-                    await connection.WriteAsync(head, cancellationToken).ConfigureAwait(false);
-                    head2 = await connection.ReadHeadAsync(cancellationToken).ConfigureAwait(false);
+                    await connection.WriteAsync(requestHead, cancellationToken).ConfigureAwait(false);
+                    responseHead = await connection.ReadHeadAsync(cancellationToken).ConfigureAwait(false);
                 }
                 catch (Exception e) when (cancellationToken.IsCancellationRequested)
                 {
@@ -86,7 +86,7 @@ public sealed class DirectTlsHandler : HttpMessageHandler
                     throw new HttpRequestException("Connection lost before the response headers.", (e as IOException) ?? new IOException(e.Message, e));
                 }
             }
-            var response = Build(request, head2, connection);
+            var response = Build(request, responseHead, connection);
             // From here the response body owns the connection, so finally must not dispose it.
             handedOff = true;
             return response;

@@ -399,7 +399,7 @@ public sealed class GameUpdater : IDisposable
             return new UpdatePlan(UpdateKind.UpToDate, target.Version, installed,
                 catalog.Id, catalog.Version, true, null, AppPlan(state, state.Local));
         VerifiedRelease? local = active == null ? null : TryLocalRelease(catalog, target, active);
-        FileStream? marker = null;
+        FileStream? writer = null;
         AppPackagePlan? app = null;
         // Without repair, an installed tree normally short-circuits to UpToDate. Recorded damage
         // marks are the only reason to continue here.
@@ -412,15 +412,15 @@ public sealed class GameUpdater : IDisposable
             {
                 // If the store writer is held elsewhere, the damage recheck is skipped and logged
                 // as deferred, and the plan stays UpToDate.
-                marker = SafePaths.TryAcquireWriter(_root);
-                if (marker == null) DamageMarks.Log(LogFile, "deferred", false, held.Count, 0, 0, 0);
+                writer = SafePaths.TryAcquireWriter(_root);
+                if (writer == null) DamageMarks.Log(LogFile, "deferred", false, held.Count, 0, 0, 0);
             }
-            if (marker == null) return new UpdatePlan(UpdateKind.UpToDate, target.Version, installed,
+            if (writer == null) return new UpdatePlan(UpdateKind.UpToDate, target.Version, installed,
                 catalog.Id, catalog.Version, false, null, app);
         }
-        // A held marker at this point means the prepare below is only a damage recheck of an
+        // A held writer at this point means the prepare below is only a damage recheck of an
         // installed release.
-        bool damageCheck = marker != null;
+        bool damageCheck = writer != null;
         PreparedInstall created;
         try
         {
@@ -437,15 +437,15 @@ public sealed class GameUpdater : IDisposable
             if (!damageCheck) app = AppPlan(state, local);
             // Ownership of the writer passes to PrepareAsync. Clearing the local first keeps the
             // finally block from disposing a handle the installer now owns.
-            FileStream? marker2 = marker;
-            marker = null;
+            FileStream? handedWriter = writer;
+            writer = null;
             created = await PackInstaller.PrepareAsync(_root, local, InstallOptions(repair, null, Meter),
-                progress, ct, marker2).ConfigureAwait(false);
+                progress, ct, handedWriter).ConfigureAwait(false);
         }
         finally
         {
             // Failures before the hand-off close here.
-            marker?.Dispose();
+            writer?.Dispose();
         }
         // An equal active version counts as Repair. Rollbacks were rejected earlier, so only
         // Install, Update or Repair can occur.

@@ -147,9 +147,9 @@ sealed class UpdateJournal : IDisposable
                         System.Globalization.CultureInfo.InvariantCulture, out int block)
                     || block > maxBlocks)
                     break;
-                if (!fileBlocks.TryGetValue(fileHash, out HashSet<int> bits))
-                    fileBlocks.Add(fileHash, bits = new());
-                bits.Add(block);
+                if (!fileBlocks.TryGetValue(fileHash, out HashSet<int> finished))
+                    fileBlocks.Add(fileHash, finished = new());
+                finished.Add(block);
                 continue;
             }
             if (fields.Length != 5 || fields[0] != "P"

@@ -85,10 +85,10 @@ internal sealed class LauncherController : IDisposable
             _settings = LauncherSettings.Load(Root);
             ApplySpeedLimit();
         }
-        catch (Exception error2) when (error2 is InvalidDataException or IOException or UnauthorizedAccessException)
+        catch (Exception layoutError) when (layoutError is InvalidDataException or IOException or UnauthorizedAccessException)
         {
             Root = null;
-            error = error2;
+            error = layoutError;
         }
         // The OS check runs even when layout loading failed, so an unsupported system shows that
         // message instead of a start error.
@@ -102,7 +102,7 @@ internal sealed class LauncherController : IDisposable
         }
         if (Root == null)
         {
-            SetPhase(LauncherPhase.Error, Texts.Get("NativeStartError"), FailureCode('C', error));
+            SetPhase(LauncherPhase.Error, Texts.Get("NativeStartError"), FailureCode(StepStart, error));
             return;
         }
         // A launcher running from a temporary location must be extracted first. No session is
@@ -127,11 +127,11 @@ internal sealed class LauncherController : IDisposable
             _installedVersion = _session.InstalledVersion;
             TakeUpdatedMarker();
         }
-        catch (Exception error2)
+        catch (Exception startError)
         {
-            var code = FailureCode('C', error2);
-            LauncherLog.Write(Root, error2, code);
-            SetPhase(LauncherPhase.Error, Texts.Get(IsLockBusy(error2) ? "ErrorBusy" : "Error"), code);
+            var code = FailureCode(StepStart, startError);
+            LauncherLog.Write(Root, startError, code);
+            SetPhase(LauncherPhase.Error, Texts.Get(IsLockBusy(startError) ? "ErrorBusy" : "Error"), code);
             return;
         }
         _ = RefreshNewsAsync();
@@ -265,7 +265,7 @@ internal sealed class LauncherController : IDisposable
                 SetPhase(LauncherPhase.VerifyingPlayer, Texts.Get("VerifyingPlayer"));
                 // The runtime handle is only opened to prove the player verifies, then disposed at
                 // once. A failure is wrapped so HandleFailure reports it under step V.
-                try { using var again = await Task.Run(() => session.VerifyPlayer(ct), ct); }
+                try { using var runtime = await Task.Run(() => session.VerifyPlayer(ct), ct); }
                 catch (Exception e) when (e is not OperationCanceledException) { throw new PlayerVerificationException(e); }
             }
             SetPhase(LauncherPhase.Ready, Texts.Format(repair ? "RepairComplete" : "Complete", Texts.Version(result.Version)));
@@ -369,10 +369,10 @@ internal sealed class LauncherController : IDisposable
             SetPhase(LauncherPhase.Playing, Texts.Get("Playing"));
             handedOff = true;
         }
-        catch (PlayerVerificationException error) { HandleFailure(error, 'V'); }
+        catch (PlayerVerificationException error) { HandleFailure(error, StepVerify); }
         catch (Exception error)
         {
-            var code = FailureCode('G', error);
+            var code = FailureCode(StepGame, error);
             LauncherLog.Write(Root, error, code);
             SetPhase(LauncherPhase.Error, Texts.Get(IsLockBusy(error) ? "ErrorBusy" : "Error"), code);
         }
@@ -392,7 +392,7 @@ internal sealed class LauncherController : IDisposable
         // A wrapped verification failure is classified by its inner exception, but it always keeps
         // step V.
         var inner = e is PlayerVerificationException wrap ? wrap.InnerException! : e;
-        if (e is PlayerVerificationException) step = 'V';
+        if (e is PlayerVerificationException) step = StepVerify;
         var code = FailureCode(step, inner);
         LauncherLog.Write(Root, inner, code);
         if (inner is InsufficientDiskSpaceException disk)
