@@ -232,9 +232,9 @@ namespace DoRelease.Core
             try
             {
                 var query = DnsMessage.BuildQuery(host, type, out var id);
-                // WithToken lets the per-provider timeout end the wait even if the injected DoH
+                // WaitAsync lets the per-provider timeout end the wait even if the injected DoH
                 // delegate ignores the token.
-                var response = await WithToken(_doh(provider, query, token), token).ConfigureAwait(false);
+                var response = await WaitAsync(_doh(provider, query, token), token).ConfigureAwait(false);
                 return DnsMessage.ParseResponse(response, id, host, type);
             }
             catch (Exception)
@@ -306,8 +306,6 @@ namespace DoRelease.Core
             return await task.ConfigureAwait(false);
         }
 
-        private static Task<T> WithToken<T>(Task<T> task, CancellationToken token) => WaitAsync(task, token);
-
         internal static DohProvider[] DefaultProviders => new DohProvider[]
         {
             new(IPAddress.Parse("1.1.1.1"), "cloudflare-dns.com", 443),
@@ -334,8 +332,7 @@ namespace DoRelease.Core
         {
             using var connection = await Http1Connection.ConnectAsync(new[] { provider.Address }, provider.Port,
                 provider.TlsName, validation, cancellationToken).ConfigureAwait(false);
-            // Presumably this ties the connection's lifetime to the token, so cancellation can
-            // interrupt a blocked read. The type is not shown here.
+            // Cancellation disposes the connection, which interrupts a blocked read.
             using var registration = connection.Register(cancellationToken);
             var request = "GET /dns-query?dns=" + DnsMessage.ToBase64Url(query) + " HTTP/1.1\r\n" +
                 "Host: " + provider.TlsName + "\r\n" +

@@ -556,7 +556,7 @@ public sealed class GameUpdater : IDisposable
         try
         {
             VerifiedRelease release = catalog.VerifyRelease(_platform,
-                SafePaths.ReadBounded(_root, StorePaths.Manifest(active.Generation), 67108864),
+                SafePaths.ReadBounded(_root, StorePaths.Manifest(active.Generation), PoolMetadata.MaxBytes),
                 SafePaths.ReadBounded(_root, StorePaths.Signature(active.Generation), 1024),
                 _key, active.Version, DateTimeOffset.UtcNow);
             // A verified manifest whose id differs from the recorded release id is treated as

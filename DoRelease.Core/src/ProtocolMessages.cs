@@ -1,7 +1,7 @@
 namespace DoRelease.Core;
 
 /// <summary>
-/// Blocks holds integer indexes, presumably into the manifest's Blocks array.
+/// Blocks holds integer indexes into the manifest's Blocks array.
 /// </summary>
 public sealed record ProgramFile(string Path, long Length, ContentHash Hash, int[] Blocks);
 

@@ -213,8 +213,8 @@ internal sealed class LauncherController : IDisposable
             or LauncherPhase.Restarting);
 
     /// <summary>
-    /// The limit is in MiB per second. Zero presumably stays zero after Sanitized and is passed
-    /// through to the meter unchanged.
+    /// The limit is in MiB per second. Zero stays zero after Sanitized and is passed through to the
+    /// meter unchanged.
     /// </summary>
     private void ApplySpeedLimit() => _meter.BytesPerSecondLimit = _settings.SpeedLimitMBps * 1024L * 1024;
 
