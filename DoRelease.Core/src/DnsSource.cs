@@ -1,8 +1,3 @@
-using System.Net.Http.Headers;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace DoRelease.Core;
 
 /// <summary>Where a resolved address came from.</summary>

@@ -1,8 +1,3 @@
-using System.Buffers;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace DoRelease.Core;
 
 /// <summary>

@@ -2,9 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using System.Text.Json;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using DoRelease.Core;
 
